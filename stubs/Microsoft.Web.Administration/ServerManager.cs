@@ -77,7 +77,7 @@ namespace Microsoft.Web.Administration
 
         public void SetAttributeValue(string attributeName, object value)
         {
-            Element.SetAttributeValue(attributeName, value is bool ? value.ToString().ToLower() : value);
+            Element.SetAttributeValue(attributeName, value is bool ? value.ToString().ToLower() : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         internal ConfigurationElement Child(string name)

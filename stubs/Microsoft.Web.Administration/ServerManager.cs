@@ -86,6 +86,13 @@ namespace Microsoft.Web.Administration
             return new ConfigurationElement(Element.Element(name));
         }
 
+        /// <summary>The child element named so whose attribute has the value given, wrapped; null when absent.</summary>
+        internal static T Find<T>(XElement parent, string elementName, string attributeName, string value, Func<XElement, T> wrap) where T : class
+        {
+            var element = parent.Elements(elementName).FirstOrDefault(e => (string)e.Attribute(attributeName) == value);
+            return element == null ? null : wrap(element);
+        }
+
         internal T Get<T>(string attributeName, Func<string, T> parse)
         {
             var value = (string)Element.Attribute(attributeName);
@@ -238,11 +245,7 @@ namespace Microsoft.Web.Administration
 
         public Site this[string name]
         {
-            get
-            {
-                var element = sites.Elements("site").FirstOrDefault(e => (string)e.Attribute("name") == name);
-                return element == null ? null : new Site(element);
-            }
+            get { return ConfigurationElement.Find(sites, "site", "name", name, e => new Site(e)); }
         }
     }
 
@@ -269,11 +272,7 @@ namespace Microsoft.Web.Administration
 
         public Application this[string path]
         {
-            get
-            {
-                var element = site.Elements("application").FirstOrDefault(e => (string)e.Attribute("path") == path);
-                return element == null ? null : new Application(element);
-            }
+            get { return ConfigurationElement.Find(site, "application", "path", path, e => new Application(e)); }
         }
 
         public Application Add(string path, string physicalPath)
@@ -320,11 +319,7 @@ namespace Microsoft.Web.Administration
 
         public VirtualDirectory this[string path]
         {
-            get
-            {
-                var element = application.Elements("virtualDirectory").FirstOrDefault(e => (string)e.Attribute("path") == path);
-                return element == null ? null : new VirtualDirectory(element);
-            }
+            get { return ConfigurationElement.Find(application, "virtualDirectory", "path", path, e => new VirtualDirectory(e)); }
         }
     }
 

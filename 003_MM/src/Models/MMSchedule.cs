@@ -393,7 +393,7 @@ namespace MM.Models {
             if (computers.ObjectsForMm == null) { throw new Exception("  Please Select Some Computers"); }
 
             string ActAsUsername = SiteGlobal.User;
-            string ActAsPass = Quarovel.TurtleOut(SiteGlobal.Sonic, "PLACEHOLDER_KEY");
+            string ActAsPass = Quarovel.TurtleOut(SiteGlobal.Sonic, "ENCRYPTION_KEY_PLACEHOLDER");
             string guidString = string.Join(",", computers.ObjectsForMm);
             guidString = guidString + ",";
             var mainDateStart = DateTime.ParseExact(computers.Schedule.StartTime.ToString(), SiteGlobal.DateFormat, null);

@@ -10,20 +10,9 @@ namespace MM
 {
     public class MvcApplication : HttpApplication
     {
-        private static DateTime configWritten;
-
         protected void Application_Start()
         {
             RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}", new { controller = "Home", action = "Windows", id = UrlParameter.Optional });
-            configWritten = File.GetLastWriteTimeUtc(Server.MapPath("~/Web.config"));
-        }
-
-        /// <summary>
-        /// IIS restarts the site when its Web.config is written, which the settings and the licence key need; Mono doesn't when the site wrote it itself
-        /// </summary>
-        protected void Application_EndRequest()
-        {
-            if (File.GetLastWriteTimeUtc(Server.MapPath("~/Web.config")) != configWritten) HttpRuntime.UnloadAppDomain();
         }
 
         /// <summary>
@@ -33,6 +22,20 @@ namespace MM
         {
             Session["ManagementGroup"] = new ManagementGroup(SiteGlobal.MSServer);
             Session["CheckStatus"] = Quarovel.CheckLicense();
+            Session["ConfigWritten"] = ConfigWritten;
+        }
+
+        /// <summary>
+        /// IIS restarts the site, and so each session, when its Web.config is written (the settings, a licence key); Mono doesn't when the site wrote it itself
+        /// </summary>
+        protected void Application_PostAcquireRequestState()
+        {
+            if (Context.Session != null && !ConfigWritten.Equals(Session["ConfigWritten"])) Session_Start();
+        }
+
+        private DateTime ConfigWritten
+        {
+            get { return File.GetLastWriteTimeUtc(Server.MapPath("~/Web.config")); }
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Globalization;
 using System.Security.Cryptography;
 
@@ -22,7 +21,7 @@ namespace MM.Models
         {
             try
             {
-                return InstallKey(ConfigurationManager.AppSettings["Splinter"]);
+                return InstallKey(SiteGlobal.Setting("Splinter"));
             }
             catch (Exception)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Configuration;
 
 namespace MM.Models
 {
@@ -23,16 +22,15 @@ namespace MM.Models
 
         public static Settings GetSettings()
         {
-            var appSettings = ConfigurationManager.AppSettings;
             return new Settings
             {
-                EnableUnix = Convert.ToBoolean(appSettings["EnableUnix"]),
-                EnableGroups = Convert.ToBoolean(appSettings["EnableGroups"]),
-                EnableClass = Convert.ToBoolean(appSettings["EnableClass"]),
-                EnableInstantMM = Convert.ToBoolean(appSettings["EnableInstantMM"]),
-                EnableManage = Convert.ToBoolean(appSettings["EnableManage"]),
-                MsServer = appSettings["MSServer"],
-                DateConfig = appSettings["DateConfig"]
+                EnableUnix = Convert.ToBoolean(SiteGlobal.Setting("EnableUnix")),
+                EnableGroups = Convert.ToBoolean(SiteGlobal.Setting("EnableGroups")),
+                EnableClass = Convert.ToBoolean(SiteGlobal.Setting("EnableClass")),
+                EnableInstantMM = Convert.ToBoolean(SiteGlobal.Setting("EnableInstantMM")),
+                EnableManage = Convert.ToBoolean(SiteGlobal.Setting("EnableManage")),
+                MsServer = SiteGlobal.MSServer,
+                DateConfig = SiteGlobal.DateFormat
             };
         }
     }

@@ -48,14 +48,20 @@ namespace MM.Tests
             return site.Post(action, fields.ToArray());
         }
 
+        /// <summary>The value of the schedule's option in the Manage page's list.</summary>
+        public static string Find(SiteServer site, string scheduleName)
+        {
+            var option = Regex.Match(site.Get("Home/GetManageSchedules"), "<option value=\"([^\"]+)\">" + scheduleName + "</option>");
+            Assert.True(option.Success);
+            return System.Net.WebUtility.HtmlDecode(option.Groups[1].Value);
+        }
+
         /// <summary>Makes a schedule, finds it in the Manage page's list and details, then disables, enables and deletes it.</summary>
         public static void Manage(SiteServer site, string scheduleName, string expectedSchedule)
         {
             Assert.Contains("Success", Post(site, "Home/Windows", At(1), At(2), "Nightly patch", Web01));
 
-            var option = Regex.Match(site.Get("Home/GetManageSchedules"), "<option value=\"([^\"]+)\">" + scheduleName + "</option>");
-            Assert.True(option.Success);
-            var id = System.Net.WebUtility.HtmlDecode(option.Groups[1].Value);
+            var id = Find(site, scheduleName);
             var details = site.Get("Home/GetManageofClass?id=" + Uri.EscapeDataString(id));
             Assert.Contains("(web01.contoso.local)", details);
             Assert.Contains(">60<", details);
@@ -147,6 +153,19 @@ namespace MM.Tests
             Assert.Contains("<b>dc01.contoso.local</b> has been placed into Maintenance Mode for 30 Minutes", site.Get("Home/InstantMM?ComputerName=dc01.contoso.local&Min=30&MMAction=start"));
             Assert.Contains("<b>dc01.contoso.local</b> has been removed from Maintenance Mode", site.Get("Home/InstantMM?ComputerName=dc01.contoso.local&MMAction=stop"));
             Assert.Contains("<b>Error: nosuch</b> not found in SCOM", site.Get("Home/InstantMM?ComputerName=nosuch&MMAction=start"));
+        }
+
+        [Fact]
+        public void DescribesWeeklyAndMonthlySchedules()
+        {
+            var schedule = new[] { "ObjectsForMm", Schedules.Web02, "Schedule.StartTime", Schedules.At(1), "Schedule.EndTime", Schedules.At(2), "Schedule.Category", "PlannedOther" };
+            site.Post("Home/Windows", schedule.Concat(new[] { "Schedule.JobName", "Weekly", "Schedule.Recurrence", "2", "Schedule.WeeklyWeeks", "2",
+                "Schedule.SelectedWeeklyDaysArr", "2", "Schedule.SelectedWeeklyDaysArr", "8" }).ToArray());
+            site.Post("Home/Windows", schedule.Concat(new[] { "Schedule.JobName", "Monthly", "Schedule.Recurrence", "3", "Schedule.RadioMonth", "OnMonth",
+                "Schedule.OnMonthlyWeekOfMonth", "16", "Schedule.OnMonthlyWeekDay", "6", "Schedule.MonthlyEveryMonths", "2" }).ToArray());
+
+            Assert.Contains("Weekly: Every 2 Weeks Monday, Wednesday", site.Get("Home/GetManageofClass?id=" + Schedules.Find(site, "Weekly")));
+            Assert.Contains("Monthly: Last Friday every 2 months", site.Get("Home/GetManageofClass?id=" + Schedules.Find(site, "Monthly")));
         }
 
         [Fact]

@@ -8,9 +8,15 @@ using Xunit;
 
 namespace MM.Tests
 {
-    public class Site2016 : IDisposable
+    /// <summary>A served site for the tests of one class.</summary>
+    public abstract class ServedSite : IDisposable
     {
-        public readonly SiteServer Server = Site.ServeInstalled("2016");
+        public readonly SiteServer Server;
+
+        protected ServedSite(SiteServer server)
+        {
+            Server = server;
+        }
 
         public void Dispose()
         {
@@ -18,13 +24,24 @@ namespace MM.Tests
         }
     }
 
-    public class Site2012 : IDisposable
+    public class Site2016 : ServedSite
     {
-        public readonly SiteServer Server = Site.ServeInstalled("2012");
-
-        public void Dispose()
+        public Site2016() : base(Site.ServeInstalled("2016"))
         {
-            Server.Dispose();
+        }
+    }
+
+    public class Site2012 : ServedSite
+    {
+        public Site2012() : base(Site.ServeInstalled("2012"))
+        {
+        }
+    }
+
+    public class UnlicensedSite : ServedSite
+    {
+        public UnlicensedSite() : base(new SiteServer(null))
+        {
         }
     }
 
@@ -202,21 +219,11 @@ namespace MM.Tests
     }
 
     [Collection("install")]
-    public class UnlicensedSiteTests : IClassFixture<UnlicensedSiteTests.Unlicensed>
+    public class UnlicensedSiteTests : IClassFixture<UnlicensedSite>
     {
-        public class Unlicensed : IDisposable
-        {
-            public readonly SiteServer Server = new SiteServer(null);
-
-            public void Dispose()
-            {
-                Server.Dispose();
-            }
-        }
-
         private readonly SiteServer site;
 
-        public UnlicensedSiteTests(Unlicensed fixture)
+        public UnlicensedSiteTests(UnlicensedSite fixture)
         {
             site = fixture.Server;
         }

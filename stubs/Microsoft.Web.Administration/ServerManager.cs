@@ -111,7 +111,7 @@ namespace Microsoft.Web.Administration
 
         public ApplicationPool this[string name]
         {
-            get { return this.FirstOrDefault(p => p.Name == name); }
+            get { return ConfigurationElement.Find(pools, "add", "name", name, e => new ApplicationPool(e)); }
         }
 
         public ApplicationPool Add(string name)
@@ -347,7 +347,7 @@ namespace Microsoft.Web.Administration
         /// <summary>The section at sectionPath inside the location element for locationPath, made when absent.</summary>
         public ConfigurationSection GetSection(string sectionPath, string locationPath)
         {
-            var location = root.Elements("location").FirstOrDefault(e => (string)e.Attribute("path") == locationPath);
+            var location = ConfigurationElement.Find(root, "location", "path", locationPath, e => e);
             if (location == null)
             {
                 location = new XElement("location", new XAttribute("path", locationPath));

@@ -48,7 +48,7 @@ namespace CleanUp2016MMV1
             ServerManager mgr = new ServerManager();
             Site _oSite = mgr.Sites["Default Web Site"];
             Application app = _oSite.Applications["/MMWeb"];
-            _oSite.Applications.Remove(app);
+            if (app != null) _oSite.Applications.Remove(app);
             mgr.CommitChanges();
         }
 

@@ -35,6 +35,18 @@ namespace MM.Tests
         }
 
         [Theory]
+        [InlineData("001_CleanUp2016MMV1/bin/CleanUp2016MMV1.exe", "MMWebAPPPool")]
+        [InlineData("002_removeMM/bin/removeMM.exe", "MMAPPPool")]
+        public void RemovesItsPoolWhenItsApplicationIsAlreadyGone(string program, string pool)
+        {
+            string config;
+            var dir = RunCleanUp(program, pool, "/Other", out config);
+
+            Assert.Equal(new[] { "DefaultAppPool" }, XDocument.Load(config).Descendants("add").Select(e => (string)e.Attribute("name")));
+            Assert.Equal(program.Contains("CleanUp"), !File.Exists(Path.Combine(dir, @"C:\test.txt")));
+        }
+
+        [Theory]
         [InlineData("001_CleanUp2016MMV1/bin/CleanUp2016MMV1.exe", "/MMWeb")]
         [InlineData("002_removeMM/bin/removeMM.exe", "/MM")]
         public void LeavesTheFileAsItWasWhenThePoolIsAbsent(string program, string application)

@@ -41,7 +41,7 @@ namespace removeMM
             ServerManager serverManager = new ServerManager();
             Site site = serverManager.Sites["Default Web Site"];
             Application application = site.Applications["/MM"];
-            site.Applications.Remove(application);
+            if (application != null) site.Applications.Remove(application);
             serverManager.CommitChanges();
         }
 

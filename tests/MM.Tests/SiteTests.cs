@@ -147,12 +147,13 @@ namespace MM.Tests
         public void ListsTheComputersOfACsvFile()
         {
             var form = new MultipartFormDataContent();
-            form.Add(new StringContent("web01.contoso.local,web02.contoso.local"), "csv", "computers.csv");
+            form.Add(new StringContent("web01.contoso.local,web02.contoso.local\r\ndc01.contoso.local\r\n"), "csv", "computers.csv");
 
             var list = site.Send("Home/GetObjects?objectType=windows&iscsv=true", form);
 
             Assert.Contains("<option selected=\"selected\" value=\"" + Schedules.Web01 + "\">web01.contoso.local</option>", list);
             Assert.Contains("<option selected=\"selected\" value=\"" + Schedules.Web02 + "\">web02.contoso.local</option>", list);
+            Assert.Contains("<option selected=\"selected\" value=\"5b1f0c6e-8a7d-4a51-9c11-0f6a1e2d3c05\">dc01.contoso.local</option>", list);
         }
 
         [Fact]

@@ -80,7 +80,7 @@ namespace MM.Controllers
                 var reader = new StreamReader(file.InputStream);
                 while (!reader.EndOfStream)
                 {
-                    text = reader.ReadLine();
+                    text += (text == "" ? "" : ",") + reader.ReadLine();
                 }
 
                 if (text != null) _computers = text.ToLower().Split(',');

@@ -307,7 +307,17 @@ namespace MM.Controllers
             {
                 string ip = Request.UserHostAddress;
 
-                if (ip != null) ComputerName = Dns.GetHostEntry(ip).HostName;
+                if (ip != null)
+                {
+                    try
+                    {
+                        ComputerName = Dns.GetHostEntry(ip).HostName;
+                    }
+                    catch (System.Net.Sockets.SocketException)
+                    {
+                        ComputerName = ip;
+                    }
+                }
             }
 
             

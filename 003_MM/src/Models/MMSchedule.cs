@@ -303,7 +303,7 @@ namespace MM.Models {
                 if (t.Name == ObjectID) {
                     var MMActionArgs = t.Definition.Actions[0].ToString();
                     var parmsList = Regex.Matches(MMActionArgs, @"[\""].+?[\""]|[^ ]+").Cast<Match>().Select(m => m.Value).ToList();
-                    var Objects = parmsList[6].Replace("\"", "").TrimEnd(',');
+                    var Objects = parmsList[parmsList[2] == "Maintenance" ? 6 : 7].Replace("\"", "").TrimEnd(',');
                     var ObjectsArray = Objects.Split(',').ToList();
                     foreach (var i in ObjectsArray) {
                         if (!string.IsNullOrEmpty(i)) {

@@ -210,6 +210,8 @@ namespace MM.Tests
             var answer = Schedules.Post(site, "Home/Windows", Schedules.At(1), Schedules.At(2), null, Schedules.Web01, Schedules.Web02);
 
             Assert.Contains("web01.contoso.local (+ 1 Additional) - 60 minutes Maintenance Mode - patching", answer);
+            Assert.Contains("Please Select Some Days", site.Post("Home/Windows", "ObjectsForMm", Schedules.Web01, "Schedule.StartTime", Schedules.At(1),
+                "Schedule.EndTime", Schedules.At(2), "Schedule.Recurrence", "2", "Schedule.WeeklyWeeks", "1", "Schedule.Category", "PlannedOther"));
         }
 
         [Fact]

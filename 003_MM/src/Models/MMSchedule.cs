@@ -438,6 +438,7 @@ namespace MM.Models {
             else if (computers.Schedule.Recurrence == 2) {
                 // Weekly x weeks on days
                 defName = " - Weekly";
+                if (computers.Schedule.SelectedWeeklyDaysArr == null || computers.Schedule.SelectedWeeklyDaysArr.Length == 0) { throw new Exception("  Please Select Some Days"); }
                 List<DaysOfTheWeek> daysOfTheWeeks = new List<DaysOfTheWeek>();
                 foreach (int i in computers.Schedule.SelectedWeeklyDaysArr) {
                     daysOfTheWeeks.Add(GetWeeklyDayEnum(i));

@@ -15,7 +15,7 @@ using Microsoft.EnterpriseManagement.Monitoring;
 
 namespace Microsoft.EnterpriseManagement
 {
-    public class ManagementGroup
+    public class ManagementGroup : IDisposable
     {
         internal readonly List<ManagementPackClass> Classes = new List<ManagementPackClass>();
         internal readonly List<MonitoringObject> Objects = new List<MonitoringObject>();
@@ -71,6 +71,10 @@ namespace Microsoft.EnterpriseManagement
             var found = Objects.FirstOrDefault(o => o.Id == id);
             if (found == null) throw new ObjectNotFoundException("No monitoring object has the id " + id);
             return found;
+        }
+
+        public void Dispose()
+        {
         }
     }
 

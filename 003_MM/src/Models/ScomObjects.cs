@@ -214,8 +214,10 @@ namespace MM.Models
         }
         public static int GetAgentCount()
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
-            return mg.Administration.GetAllAgentManagedComputers().Count;
+            using (ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer))
+            {
+                return mg.Administration.GetAllAgentManagedComputers().Count;
+            }
         }
 
     }

@@ -21,8 +21,8 @@ namespace MM.Tests
         }
 
         [Theory]
-        [InlineData("001_CleanUp2016MMV1/bin/CleanUp2016MMV1.exe", "MMWebAPPPool", "/MMWeb")]
-        [InlineData("002_removeMM/bin/removeMM.exe", "MMAPPPool", "/MM")]
+        [InlineData("CleanUp2016MMV1/bin/CleanUp2016MMV1.exe", "MMWebAPPPool", "/MMWeb")]
+        [InlineData("removeMM/bin/removeMM.exe", "MMAPPPool", "/MM")]
         public void RemovesItsPoolAndApplication(string program, string pool, string application)
         {
             string config;
@@ -35,8 +35,8 @@ namespace MM.Tests
         }
 
         [Theory]
-        [InlineData("001_CleanUp2016MMV1/bin/CleanUp2016MMV1.exe", "MMWebAPPPool")]
-        [InlineData("002_removeMM/bin/removeMM.exe", "MMAPPPool")]
+        [InlineData("CleanUp2016MMV1/bin/CleanUp2016MMV1.exe", "MMWebAPPPool")]
+        [InlineData("removeMM/bin/removeMM.exe", "MMAPPPool")]
         public void RemovesItsPoolWhenItsApplicationIsAlreadyGone(string program, string pool)
         {
             string config;
@@ -47,8 +47,8 @@ namespace MM.Tests
         }
 
         [Theory]
-        [InlineData("001_CleanUp2016MMV1/bin/CleanUp2016MMV1.exe", "/MMWeb")]
-        [InlineData("002_removeMM/bin/removeMM.exe", "/MM")]
+        [InlineData("CleanUp2016MMV1/bin/CleanUp2016MMV1.exe", "/MMWeb")]
+        [InlineData("removeMM/bin/removeMM.exe", "/MM")]
         public void LeavesTheFileAsItWasWhenThePoolIsAbsent(string program, string application)
         {
             string config;

@@ -19,7 +19,7 @@ namespace MM.Tests
             Environment.SetEnvironmentVariable("SCOM_STANDIN", Inventory);
             Environment.SetEnvironmentVariable("SystemDrive", Path.Combine(dir, "C:"));
             var webConfig = Path.Combine(dir, @"C:\inetpub\wwwroot\MM\Web.config");
-            File.Copy(Path.Combine(Repo.Root, "003_MM/src/Web.config"), webConfig);
+            File.Copy(Path.Combine(Repo.Root, "MM/Web.config"), webConfig);
             return webConfig;
         }
 

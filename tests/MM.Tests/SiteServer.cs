@@ -17,10 +17,10 @@ namespace MM.Tests
         public readonly string Root = Repo.TempDir();
         public readonly HttpClient Client;
 
-        /// <summary>Serves a copy of 003_MM/src; webConfig, when given, replaces its Web.config.</summary>
+        /// <summary>Serves a copy of the site MM; webConfig, when given, replaces its Web.config.</summary>
         public SiteServer(string webConfig)
         {
-            var site = Path.Combine(Repo.Root, "003_MM/src");
+            var site = Path.Combine(Repo.Root, "MM");
             foreach (var file in Directory.GetFiles(site, "*", SearchOption.AllDirectories))
             {
                 var copy = Root + file.Substring(site.Length);
@@ -33,7 +33,7 @@ namespace MM.Tests
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var start = new ProcessStartInfo("bash", Path.Combine(Repo.Root, "003_MM/serve") + " " + Root) { UseShellExecute = false };
+            var start = new ProcessStartInfo("bash", Path.Combine(Repo.Root, "MM/serve") + " " + Root) { UseShellExecute = false };
             start.EnvironmentVariables["PORT"] = port.ToString();
             process = Process.Start(start);
             Client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })

@@ -27,12 +27,12 @@ namespace CleanUp2016MMV1
 
         private static bool PoolExists()
         {
-            bool flag = false;
+            bool poolExists = false;
             using (ServerManager mgr = new ServerManager())
             {
-                flag = mgr.ApplicationPools.Any(t => t.Name == "MMWebAPPPool");
+                poolExists = mgr.ApplicationPools.Any(t => t.Name == "MMWebAPPPool");
             }
-            return flag;
+            return poolExists;
         }
 
         public static void DeleteApplicationPool()
@@ -46,9 +46,9 @@ namespace CleanUp2016MMV1
         private static void DeleteWebsite()
         {
             ServerManager mgr = new ServerManager();
-            Site _oSite = mgr.Sites["Default Web Site"];
-            Application app = _oSite.Applications["/MMWeb"];
-            if (app != null) _oSite.Applications.Remove(app);
+            Site site = mgr.Sites["Default Web Site"];
+            Application app = site.Applications["/MMWeb"];
+            if (app != null) site.Applications.Remove(app);
             mgr.CommitChanges();
         }
 

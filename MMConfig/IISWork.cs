@@ -147,12 +147,12 @@ namespace MMConfig
         }
         public static bool PoolExists()
         {
-            bool status = false;
-            using (ServerManager source = new ServerManager())
+            bool poolExists = false;
+            using (ServerManager iisManager = new ServerManager())
             {
-                status = source.ApplicationPools.Any(t => t.Name == "MMAPPPool");
+                poolExists = iisManager.ApplicationPools.Any(t => t.Name == "MMAPPPool");
             }
-            return status;
+            return poolExists;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace MM.Models
         public static List<EnterpriseManagementObject> GetWindowsComputers(ManagementGroup mg)
         {
             ManagementPackClass WindowsComputerclass = mg.EntityTypes.GetClass(SystemMonitoringClass.WindowsComputer);
-            List<EnterpriseManagementObject> allObjectLikeC;
+            List<EnterpriseManagementObject> allObjects;
             {
                 List<EnterpriseManagementObject> ret = new List<EnterpriseManagementObject>();
                 ObjectQueryOptions options = new ObjectQueryOptions(ObjectPropertyRetrievalBehavior.All);
@@ -30,36 +30,36 @@ namespace MM.Models
                 allObject = mg.EntityObjects.GetObjectReader<EnterpriseManagementObject>(WindowsComputerclass, options);
                 ret.AddRange(allObject);
 
-                allObjectLikeC = ret;
+                allObjects = ret;
 
             }
             string[] toks = SiteGlobal.MSServers.Split(',');
             for (int i = 0; i < toks.Length; i++)
             {
                 string oneServer = toks[i];
-                allObjectLikeC.RemoveAll(x => x.DisplayName.ToLower() == oneServer.ToLower());
+                allObjects.RemoveAll(x => x.DisplayName.ToLower() == oneServer.ToLower());
 
             }
-            return allObjectLikeC;
+            return allObjects;
         }
         public static List<ScomObjects> GetWindowsComputersSQL()
         {
-            string connectionstammsqlserver = "Server=" + SiteGlobal.DBSvr + ";Database=" + SiteGlobal.DBName + ";Integrated Security=SSPI";
+            string connectionString = "Server=" + SiteGlobal.DBSvr + ";Database=" + SiteGlobal.DBName + ";Integrated Security=SSPI";
             List<ScomObjects> objlist = new List<ScomObjects>();
-            SqlConnection connection = new SqlConnection(connectionstammsqlserver);
+            SqlConnection connection = new SqlConnection(connectionString);
             connection.Open();
-            string sqlstringana = "SELECT DISTINCT Id,DisplayName FROM dbo.EnterpriseManagementObjectView AS SourceView  INNER JOIN " +
+            string sqlString = "SELECT DISTINCT Id,DisplayName FROM dbo.EnterpriseManagementObjectView AS SourceView  INNER JOIN " +
             "(SELECT DISTINCT [BaseManagedEntityId] FROM dbo.[TypedManagedEntity] TME WITH(NOLOCK) " +
                "JOIN [dbo].[DerivedManagedTypes] DT ON DT.[DerivedTypeId] = TME.[ManagedTypeId] " +
                "WHERE DT.[BaseTypeId] = 'EA99500D-8D52-FC52-B5A5-10DCD1E9D2BD' AND TME.IsDeleted = 0) " +
            " AS ManagedTypeIdForManagedEntitiesByManagedTypeAndDerived ON ManagedTypeIdForManagedEntitiesByManagedTypeAndDerived.[BaseManagedEntityId] = SourceView.[BaseManagedEntityId] " +
            "ORDER BY DisplayName";
-            SqlDataReader countreaderana = null;
-            SqlCommand cmdana = new SqlCommand(sqlstringana, connection);
-            countreaderana = cmdana.ExecuteReader();
-            while (countreaderana.Read())
+            SqlDataReader reader = null;
+            SqlCommand command = new SqlCommand(sqlString, connection);
+            reader = command.ExecuteReader();
+            while (reader.Read())
             {
-                objlist.Add(new ScomObjects { objname = countreaderana["DisplayName"].ToString(), objguid = countreaderana["Id"].ToString() });
+                objlist.Add(new ScomObjects { objname = reader["DisplayName"].ToString(), objguid = reader["Id"].ToString() });
             }
             connection.Close();
             string[] toks = SiteGlobal.MSServers.Split(',');
@@ -74,7 +74,7 @@ namespace MM.Models
         public static List<EnterpriseManagementObject> GetUnixComputers(ManagementGroup mg)
         {
             ManagementPackClass UnixComputerclass = mg.EntityTypes.GetClass(SystemMonitoringClass.UnixComputer);
-            List<EnterpriseManagementObject> allObjectLikeC;
+            List<EnterpriseManagementObject> allObjects;
             {
                 List<EnterpriseManagementObject> ret = new List<EnterpriseManagementObject>();
                 ObjectQueryOptions options = new ObjectQueryOptions(ObjectPropertyRetrievalBehavior.All);
@@ -85,82 +85,78 @@ namespace MM.Models
                 allObject = mg.EntityObjects.GetObjectReader<EnterpriseManagementObject>(UnixComputerclass, options);
                 ret.AddRange(allObject);
 
-                allObjectLikeC = ret;
+                allObjects = ret;
             }
-            return allObjectLikeC;
+            return allObjects;
         }
         public static List<ScomObjects> GetUnixComputersSQL()
         {
-            string connectionstammsqlserver = "Server=" + SiteGlobal.DBSvr + ";Database=" + SiteGlobal.DBName + ";Integrated Security=SSPI";
+            string connectionString = "Server=" + SiteGlobal.DBSvr + ";Database=" + SiteGlobal.DBName + ";Integrated Security=SSPI";
             List<ScomObjects> objlist = new List<ScomObjects>();
-            SqlConnection connection = new SqlConnection(connectionstammsqlserver);
+            SqlConnection connection = new SqlConnection(connectionString);
             connection.Open();
-            string sqlstringana = "SELECT DISTINCT Id,DisplayName FROM dbo.EnterpriseManagementObjectView AS SourceView INNER JOIN " +
+            string sqlString = "SELECT DISTINCT Id,DisplayName FROM dbo.EnterpriseManagementObjectView AS SourceView INNER JOIN " +
                  "(SELECT DISTINCT [BaseManagedEntityId] FROM dbo.[TypedManagedEntity] TME WITH(NOLOCK) " +
                     "JOIN [dbo].[DerivedManagedTypes] DT ON DT.[DerivedTypeId] = TME.[ManagedTypeId] " +
                     "WHERE DT.[BaseTypeId] = '360E5A02-BC9E-0000-2614-1972E304088A' AND TME.IsDeleted = 0) " +
                 "AS ManagedTypeIdForManagedEntitiesByManagedTypeAndDerived ON ManagedTypeIdForManagedEntitiesByManagedTypeAndDerived.[BaseManagedEntityId] = SourceView.[BaseManagedEntityId] " +
                 "ORDER BY DisplayName";
-            SqlDataReader countreaderana = null;
-            SqlCommand cmdana = new SqlCommand(sqlstringana, connection);
-            countreaderana = cmdana.ExecuteReader();
-            while (countreaderana.Read())
+            SqlDataReader reader = null;
+            SqlCommand command = new SqlCommand(sqlString, connection);
+            reader = command.ExecuteReader();
+            while (reader.Read())
             {
-                objlist.Add(new ScomObjects { objname = countreaderana["DisplayName"].ToString(), objguid = countreaderana["Id"].ToString() });
+                objlist.Add(new ScomObjects { objname = reader["DisplayName"].ToString(), objguid = reader["Id"].ToString() });
             }
             connection.Close();
             return objlist;
         }
         public static List<EnterpriseManagementObject> GetGroups(ManagementGroup mg)
         {
-            ManagementPackClass ManagementPackClassclass = mg.EntityTypes.GetClass(SystemClass.Group);
-            List<EnterpriseManagementObject> allObjectLikeC;
+            ManagementPackClass groupClass = mg.EntityTypes.GetClass(SystemClass.Group);
+            List<EnterpriseManagementObject> allObjects;
             {
                 List<EnterpriseManagementObject> ret = new List<EnterpriseManagementObject>();
                 ObjectQueryOptions options = new ObjectQueryOptions(ObjectPropertyRetrievalBehavior.All);
                 IObjectReader<EnterpriseManagementObject> allObject;
-                allObject = mg.EntityObjects.GetObjectReader<EnterpriseManagementObject>(ManagementPackClassclass, options);
+                allObject = mg.EntityObjects.GetObjectReader<EnterpriseManagementObject>(groupClass, options);
                 ret.AddRange(allObject);
-                allObjectLikeC = ret.OrderBy(o => o.DisplayName).ToList();
-                return allObjectLikeC;
+                allObjects = ret.OrderBy(o => o.DisplayName).ToList();
+                return allObjects;
             }
         }
         public static List<ScomObjects> GetGroupsSQL()
         {
-            string connectionstammsqlserver = "Server=" + SiteGlobal.DBSvr + ";Database=" + SiteGlobal.DBName + ";Integrated Security=SSPI";
+            string connectionString = "Server=" + SiteGlobal.DBSvr + ";Database=" + SiteGlobal.DBName + ";Integrated Security=SSPI";
             List<ScomObjects> objlist = new List<ScomObjects>();
-            SqlConnection connection = new SqlConnection(connectionstammsqlserver);
+            SqlConnection connection = new SqlConnection(connectionString);
             connection.Open();
-            string sqlstringana = "SELECT DISTINCT Id,DisplayName FROM dbo.EnterpriseManagementObjectView AS SourceView INNER JOIN " +
+            string sqlString = "SELECT DISTINCT Id,DisplayName FROM dbo.EnterpriseManagementObjectView AS SourceView INNER JOIN " +
                  "(SELECT DISTINCT [BaseManagedEntityId] FROM dbo.[TypedManagedEntity] TME WITH(NOLOCK) " +
                     "JOIN [dbo].[DerivedManagedTypes] DT ON DT.[DerivedTypeId] = TME.[ManagedTypeId] " +
                     "WHERE DT.[BaseTypeId] = 'D0B32736-5344-2FCC-74B3-F72DC64EF572' AND TME.IsDeleted = 0) " +
                 "AS ManagedTypeIdForManagedEntitiesByManagedTypeAndDerived ON ManagedTypeIdForManagedEntitiesByManagedTypeAndDerived.[BaseManagedEntityId] = SourceView.[BaseManagedEntityId] " +
                 "ORDER BY DisplayName";
-            SqlDataReader countreaderana = null;
-            SqlCommand cmdana = new SqlCommand(sqlstringana, connection);
-            countreaderana = cmdana.ExecuteReader();
-            while (countreaderana.Read())
+            SqlDataReader reader = null;
+            SqlCommand command = new SqlCommand(sqlString, connection);
+            reader = command.ExecuteReader();
+            while (reader.Read())
             {
-                objlist.Add(new ScomObjects { objname = countreaderana["DisplayName"].ToString(), objguid = countreaderana["Id"].ToString() });
+                objlist.Add(new ScomObjects { objname = reader["DisplayName"].ToString(), objguid = reader["Id"].ToString() });
             }
             connection.Close();
             return objlist;
         }
         public static List<ManagementPackClass> GetClasses(ManagementGroup mg)
         {
-            List<ManagementPackClass> allObjectLikeC;
-            {
-                allObjectLikeC = mg.EntityTypes.GetClasses()
-                    .OrderBy(o => o.DisplayName).ToList();
-            }
-            return allObjectLikeC;
+            return mg.EntityTypes.GetClasses()
+                .OrderBy(o => o.DisplayName).ToList();
         }
         public static List<ScomObjects> GetClassObjects(string currentClassId, ManagementGroup mg)
         {
             List<ScomObjects> objs = new List<ScomObjects>();
-            ManagementPackClass UnixComputerclass = mg.EntityTypes.GetClass(new Guid(currentClassId));
-            List<EnterpriseManagementObject> allObjectLikeC;
+            ManagementPackClass currentClass = mg.EntityTypes.GetClass(new Guid(currentClassId));
+            List<EnterpriseManagementObject> allObjects;
             {
                 List<EnterpriseManagementObject> ret = new List<EnterpriseManagementObject>();
 
@@ -169,12 +165,12 @@ namespace MM.Models
                 options.AddSortProperty(mpSortProperty, SortingOrder.Ascending);
 
                 IObjectReader<EnterpriseManagementObject> allObject;
-                allObject = mg.EntityObjects.GetObjectReader<EnterpriseManagementObject>(UnixComputerclass, options);
+                allObject = mg.EntityObjects.GetObjectReader<EnterpriseManagementObject>(currentClass, options);
                 ret.AddRange(allObject);
 
-                allObjectLikeC = ret;
+                allObjects = ret;
             }
-            foreach (var obj in allObjectLikeC)
+            foreach (var obj in allObjects)
             {
                 string dispname = "";
                 if (obj.Path != null)
@@ -209,8 +205,7 @@ namespace MM.Models
             }
             if (all.Count < 1)
                 throw new Exception(" Computer not Found");
-            MonitoringObject agentWin = all[0];
-            return agentWin;
+            return all[0];
         }
         public static int GetAgentCount()
         {

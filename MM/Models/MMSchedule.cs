@@ -68,7 +68,6 @@ namespace MM.Models {
                     var scheduleStatus = mms.Status.ToString();
                     if (scheduleStatus == "NotRunning") { scheduleStatus = "Not Running"; }
                     var scheduledFrequncy = mms.ScheduleRecurrence.FreqType;
-                    string scheduleString = "";
                     string freqTypeName = GetFrequncyType(scheduledFrequncy);
                     switch (scheduledFrequncy) {
                         case 1: //One Time Run
@@ -77,7 +76,7 @@ namespace MM.Models {
                             string dayString = ": Every Day";
                             if (mms.ScheduleRecurrence.FreqInterval > 1)
                                 dayString = ": Every " + mms.ScheduleRecurrence.FreqInterval.ToString() + " Days";
-                            freqTypeName = freqTypeName + dayString + scheduleString;
+                            freqTypeName = freqTypeName + dayString;
                             break;
                         case 8: // Weekly Schedule
                             string weeklyIntervalString = ": Every";
@@ -97,7 +96,7 @@ namespace MM.Models {
                                 selectedDaysString = selectedDaysString + " " + day + ",";
                             }
                             selectedDaysString = selectedDaysString.TrimEnd(',');
-                            freqTypeName = freqTypeName + weeklyIntervalString + selectedDaysString + scheduleString;
+                            freqTypeName = freqTypeName + weeklyIntervalString + selectedDaysString;
                             break;
                         case 16: // Monthly Days Schedule
                             string dayOfMonth = "";
@@ -143,7 +142,7 @@ namespace MM.Models {
             foreach (Task t in taskFold.Tasks) {
                 if (t.Name.Contains("Maintenance Mode")) {
                     var nextScheduledRunTimeString = t.NextRunTime.ToString(SiteGlobal.DateFormat);
-                    var lastSchedulerunTimeString = t.LastRunTime.ToString(SiteGlobal.DateFormat); ;
+                    var lastSchedulerunTimeString = t.LastRunTime.ToString(SiteGlobal.DateFormat);
                     if (nextScheduledRunTimeString == "1/1/0001 12:00:00 AM" || nextScheduledRunTimeString == "01/01/0001 00:00" || nextScheduledRunTimeString == "01/01/0001 12:00 AM") { nextScheduledRunTimeString = "Never"; }
                     if (lastSchedulerunTimeString == "1/1/0001 12:00:00 AM" || lastSchedulerunTimeString == "01/01/0001 00:00" || lastSchedulerunTimeString == "01/01/0001 12:00 AM") { lastSchedulerunTimeString = "Never"; }
 
@@ -231,7 +230,7 @@ namespace MM.Models {
                 if (mmscheduleinfo.ScheduleId.ToString() == ObjectID) {
                     thisMMSchedule = mms.ScheduleName;
                     IList<Guid> mylist = new List<Guid>();
-                    mylist.Add(new Guid(mmscheduleinfo.ScheduleId.ToString()));
+                    mylist.Add(mmscheduleinfo.ScheduleId);
                     if (MMAction == "Stop") {
                         if (mms.Status == MaintenanceScheduleStatus.Running) {
                             MaintenanceSchedule.StopMaintenanceSchedule(mylist, mg);
@@ -239,7 +238,7 @@ namespace MM.Models {
                         doneString = "Stopped";
                     }
                     else {
-                        if (mms.Status.ToString() != "Running") {
+                        if (mms.Status != MaintenanceScheduleStatus.Running) {
                             if (MMAction == "Delete") {
                                 MaintenanceSchedule.DeleteMaintenanceSchedule(mylist, mg);
                                 doneString = "Deleted";
@@ -425,7 +424,7 @@ namespace MM.Models {
             else if (computers.Schedule.Recurrence == 1) {
                 //Daily x days
                 defName = " - Daily";
-                DailyTrigger trigger = new DailyTrigger((short)1);
+                DailyTrigger trigger = new DailyTrigger(1);
                 trigger.StartBoundary = mainDateStart;
                 trigger.DaysInterval = (short)computers.Schedule.DailyDays;
                 if (computers.Schedule.EndRecurrence != null) {
@@ -600,7 +599,7 @@ namespace MM.Models {
             string instantmmCmt = "Instant Maintenance Mode - Set by User:" + System.Web.HttpContext.Current.User.Identity.Name;
 
             var thisComp = ScomObjects.GetComputerObject(ComputerName, mg);
-            var mmreason = (MaintenanceModeReason)Enum.Parse(typeof(MaintenanceModeReason), ("PlannedOther"), true);
+            var mmreason = MaintenanceModeReason.PlannedOther;
             if (Action == null) {
                 thisComp.ScheduleMaintenanceMode(DateTime.Now.ToUniversalTime(), DateTime.Now.AddMinutes(Convert.ToDouble(defaultMin)).ToUniversalTime(), mmreason, instantmmCmt, TraversalDepth.Recursive);
                 RetResult.Message = "<b>" + System.Web.HttpUtility.HtmlEncode(ComputerName) + "</b> has been placed into Maintenance Mode for " + tm + " " + hourString;

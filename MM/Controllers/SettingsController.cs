@@ -19,8 +19,6 @@ namespace MM.Controllers
         [HttpPost]
         public ActionResult Index(MM.Models.Settings settings)
         {
-            Models.ProcessResult pres = new Models.ProcessResult();
-            string respMessage = "";
             Models.ProcessResult pr = new Models.ProcessResult();
             System.Configuration.Configuration configuration = System.Web.Configuration.WebConfigurationManager.OpenWebConfiguration("~");
             var section = configuration.GetSection("appSettings") as AppSettingsSection;
@@ -37,12 +35,9 @@ namespace MM.Controllers
                 section.Settings["DateConfig"].Value = settings.DateConfig;
                 configuration.Save();
             }
-            respMessage = "<b>Sucess:</b> Configuration has been updated sucessfully";
-            pr.Message = respMessage;
+            pr.Message = "<b>Sucess:</b> Configuration has been updated sucessfully";
             pr.Successful = true;
-                    
-            pres = pr;
-            return PartialView("_InstallLoading", pres);
+            return PartialView("_InstallLoading", pr);
         }
         public ActionResult SetKey(string LicenseKey)
         {
